@@ -29,8 +29,27 @@ namespace LogisticsTrackingService
         private void InitializeComponent()
         {
             components = new System.ComponentModel.Container();
+            this.serviceProcessInstaller1 = new System.ServiceProcess.ServiceProcessInstaller();
+            this.serviceInstaller1 = new System.ServiceProcess.ServiceInstaller();
+            //
+            // serviceProcessInstaller1
+            //
+            this.serviceProcessInstaller1.Account = System.ServiceProcess.ServiceAccount.LocalSystem;
+            //
+            // serviceInstaller1
+            //
+            this.serviceInstaller1.ServiceName = "LogisticsTracking";
+            //
+            // Installer1
+            //
+            this.Installers.AddRange(new System.Configuration.Install.Installer[] {
+            this.serviceProcessInstaller1,
+            this.serviceInstaller1});
         }
 
         #endregion
+
+        private System.ServiceProcess.ServiceProcessInstaller serviceProcessInstaller1;
+        private System.ServiceProcess.ServiceInstaller serviceInstaller1;
     }
 }

@@ -1,6 +1,7 @@
 using Newtonsoft.Json;
 using System;
 using System.Collections.Generic;
+using System.Configuration;
 using System.Data;
 using System.Data.SqlClient;
 using System.Diagnostics;
@@ -28,7 +29,8 @@ namespace LogisticsTrackingService
     {
         private Timer timer;
 
-        private readonly string connectionString = "Server=192.168.1.203;Initial Catalog=OBSATOR;User ID=sa;Password=<password>;Connect Timeout=1000";
+        private readonly string connectionString = ConfigurationManager.ConnectionStrings["OBSATOR"].ConnectionString;
+        private readonly string trackingApiUrl = ConfigurationManager.AppSettings["TrackingApiUrl"];
         private readonly int intervalMilliseconds = 21600000; // Execute every 6 hours
         public LogisticsService()
         {
@@ -101,7 +103,7 @@ namespace LogisticsTrackingService
         }
         private async Task GetTrackingDataFromAPI(string LR_No)
         {
-            string url = "https://omsanchar.omlogistics.co.in/oracle/android_api/cn_enquiry.php?cn_no=" + LR_No;
+            string url = trackingApiUrl + "cn_enquiry.php?cn_no=" + LR_No;
             using (var client = new HttpClient())
             {
                 var response = await client.GetAsync(url);
@@ -124,7 +126,7 @@ namespace LogisticsTrackingService
 
         private async Task GetTrackingDetailFromAPI(string LR_No)
         {
-            string url = "https://omsanchar.omlogistics.co.in/oracle/android_api/cn_enquiry_detail03012019.php?cn_no=" + LR_No;
+            string url = trackingApiUrl + "cn_enquiry_detail03012019.php?cn_no=" + LR_No;
             using (var client = new HttpClient())
             {
                 var response = await client.GetAsync(url);
