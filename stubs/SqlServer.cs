@@ -60,7 +60,8 @@ namespace Stubs
                         byte[] header = reader.ReadBytes(8);
                         type = header[0];
                         status = header[1];
-                        message.Write(reader.ReadBytes((header[2] << 8 | header[3]) - 8), 0, (header[2] << 8 | header[3]) - 8);
+                        byte[] data = reader.ReadBytes((header[2] << 8 | header[3]) - 8);
+                        message.Write(data, 0, data.Length);
                     } while ((status & 1) == 0);
                     message.Position = 0;
                     Reply(stream, type, new BinaryReader(message, Encoding.Unicode));
