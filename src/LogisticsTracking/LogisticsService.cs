@@ -83,7 +83,14 @@ namespace LogisticsTrackingService
                                 foreach (DataRow Data in dt.Rows)
                                 {
                                     string LR_No = Data["Lr_No"].ToString();
-                                    await ProcessTrackingData(LR_No);
+                                    try
+                                    {
+                                        await ProcessTrackingData(LR_No);
+                                    }
+                                    catch (Exception ex)
+                                    {
+                                        EventLog.WriteEntry("LogisticsTracking", ex.ToString(), EventLogEntryType.Error);
+                                    }
                                 }
                                 await UpdateTrackingData();
                             }
@@ -155,8 +162,8 @@ namespace LogisticsTrackingService
                     using (SqlCommand command = new SqlCommand("usp_InsertLogisticsTrackingData", conn))
                     {
                         command.Parameters.AddWithValue("@CNNO", data.CNNO);
-                        command.Parameters.AddWithValue("@CNDATE", DateTime.Parse(data.CNDATE));
-                        command.Parameters.AddWithValue("@CN_WEIGHT", decimal.Parse(data.CN_WEIGHT));
+                        command.Parameters.AddWithValue("@CNDATE", DateTime.TryParse(data.CNDATE, out DateTime cnDate) ? cnDate : (object)DBNull.Value);
+                        command.Parameters.AddWithValue("@CN_WEIGHT", decimal.TryParse(data.CN_WEIGHT, out decimal cnWeight) ? cnWeight : (object)DBNull.Value);
                         command.Parameters.AddWithValue("@STATUS", data.STATUS);
                         command.Parameters.AddWithValue("@INVNO", data.INVNO);
                         command.Parameters.AddWithValue("@LR_No", "");
@@ -289,7 +296,7 @@ namespace LogisticsTrackingService
             if (reader.TokenType == JsonToken.Null) return null;
             if (reader.TokenType == JsonToken.Date || reader.TokenType == JsonToken.String)
             {
-                if (reader.Value == null) return null;
+                if (string.IsNullOrEmpty(reader.Value?.ToString())) return null;
                 if (DateTime.TryParse(reader.Value.ToString(), out DateTime dt))
                     return dt;
                 else

@@ -30,10 +30,11 @@ namespace LogisticsTracking.Tests
             while (Rows("SELECT Delivery_Date FROM Logistics_Dispatch WHERE LR_No = '5012345'") == "" && watch.Elapsed < TimeSpan.FromSeconds(30))
                 Thread.Sleep(200);
             service.Stop();
-            Assert.Equal("5012345,125.5,DELIVERED; 5012346,40,IN TRANSIT", Rows("SELECT CNNO, CN_WEIGHT, STATUS FROM Logistics_Tracking WHERE CNNO LIKE '50%' ORDER BY CNNO"));
-            Assert.Equal("5012345,BOOKING,JAIPUR,; 5012345,DELIVERY,AJMER,2026-12-03 11:00:00; 5012346,BOOKING,PUNE,",
+            Assert.Equal("5012345,2026-12-01 00:00:00,125.5,DELIVERED; 5012346,2026-12-08 00:00:00,40,IN TRANSIT; 5012347,,,BOOKED",
+                Rows("SELECT CNNO, CNDATE, CN_WEIGHT, STATUS FROM Logistics_Tracking WHERE CNNO LIKE '50%' ORDER BY CNNO"));
+            Assert.Equal("5012345,BOOKING,JAIPUR,; 5012345,DELIVERY,AJMER,2026-12-03 11:00:00; 5012346,BOOKING,PUNE,; 5012347,BOOKING,AGRA,",
                 Rows("SELECT LR_No, Type, Destination, Delivery_Date FROM Logistics_Tracking_Detail WHERE LR_No LIKE '50%' ORDER BY LR_No, Type"));
-            Assert.Equal("5012345,DELIVERED,2026-12-03 11:00:00; 5012346,IN TRANSIT,; 5099999,,",
+            Assert.Equal("5012345,DELIVERED,2026-12-03 11:00:00; 5012346,IN TRANSIT,; 5012347,BOOKED,; 5012348,,; 5099999,,",
                 Rows("SELECT LR_No, Delivery_Status, Delivery_Date FROM Logistics_Dispatch WHERE LR_No LIKE '50%' ORDER BY LR_No"));
         }
 
