@@ -228,8 +228,7 @@ namespace LogisticsTrackingService
             using (SqlConnection conn = new SqlConnection(connectionString))
             {
                 await conn.OpenAsync();
-                string query = "usp_Logistics_Tracking_Update";
-                using (SqlCommand command = new SqlCommand(query, conn))
+                using (SqlCommand command = new SqlCommand("usp_Logistics_Tracking_Update", conn))
                 {
                     command.Parameters.AddWithValue("@LRNoIn", "");
                     command.Parameters.AddWithValue("@InvoicNoIn", "");
