@@ -120,11 +120,11 @@ namespace LogisticsTrackingService
                     var content = await response.Content.ReadAsStringAsync();
                     if (!string.IsNullOrEmpty(content))
                     {
-                        TrackingResponse dataList = JsonConvert.DeserializeObject<TrackingResponse>(content);
+                        TrackingResponse trackingResponse = JsonConvert.DeserializeObject<TrackingResponse>(content);
 
-                        if (dataList != null && dataList.cn_enquiry != null)
+                        if (trackingResponse != null && trackingResponse.cn_enquiry != null)
                         {
-                            await UpdateTrackingTable(dataList.cn_enquiry);
+                            await UpdateTrackingTable(trackingResponse.cn_enquiry);
                         }
                     }
                 }
@@ -142,11 +142,11 @@ namespace LogisticsTrackingService
                     var content = await response.Content.ReadAsStringAsync();
                     if (!string.IsNullOrEmpty(content))
                     {
-                        TrackingDetailResponse dataList = JsonConvert.DeserializeObject<TrackingDetailResponse>(content);
+                        TrackingDetailResponse trackingDetailResponse = JsonConvert.DeserializeObject<TrackingDetailResponse>(content);
 
-                        if (dataList != null && dataList.cn_enquiry_detail != null && dataList.cn_enquiry_detail.Any())
+                        if (trackingDetailResponse != null && trackingDetailResponse.cn_enquiry_detail != null && trackingDetailResponse.cn_enquiry_detail.Any())
                         {
-                            await UpdateTrackingDetailTable(dataList.cn_enquiry_detail, LR_No);
+                            await UpdateTrackingDetailTable(trackingDetailResponse.cn_enquiry_detail, LR_No);
                         }
                     }
                 }
